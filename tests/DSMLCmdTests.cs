@@ -17,7 +17,7 @@ namespace Tests
 		const string EnvelopeEnd = "</batchRequest></se:Body></se:Envelope>";
 
 		/// <summary>Runs DSMLCmd with the request in a file, as `DSMLCmd url request.xml [outputFile]`.</summary>
-		static string Send(StandIn server, string request, string outputFile = null)
+		static string Send(Workspace server, string request, string outputFile = null)
 		{
 			File.WriteAllText("request.xml", request);
 			string url = server.Url("/dsml/adssoap.dll");
@@ -27,7 +27,7 @@ namespace Tests
 		[Fact]
 		public void AddedEntriesComeBackFromASearchOnTheConsole()
 		{
-			using (var server = new StandIn().Start())
+			using (var server = new Workspace().StartStandIn())
 			{
 				Send(server, Add);
 				string printed = Send(server, Search);
@@ -44,7 +44,7 @@ namespace Tests
 		[Fact]
 		public void ReplySavedToOutputFileAsUtf16()
 		{
-			using (var server = new StandIn().Start())
+			using (var server = new Workspace().StartStandIn())
 			{
 				Send(server, Add);
 				Assert.Equal("", Send(server, Search, "result.xml"));
@@ -58,7 +58,7 @@ namespace Tests
 		[Fact]
 		public void NothingListeningPrintsOnlyTheConnectionError()
 		{
-			using (var nothing = new StandIn())
+			using (var nothing = new Workspace())
 			{
 				Assert.Equal("Error: ConnectFailure (Connection refused)" + Environment.NewLine, Send(nothing, Search));
 			}

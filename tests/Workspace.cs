@@ -10,14 +10,14 @@ namespace Tests
 	/// A fresh temp folder as the working directory, and the DSML endpoint's stand-in
 	/// (stubs/DsmlServer) started in it on a free loopback port when asked.
 	/// </summary>
-	sealed class StandIn : IDisposable
+	sealed class Workspace : IDisposable
 	{
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		public readonly int Port = FreePort();
 		readonly string previousDirectory = Environment.CurrentDirectory;
 		Process server;
 
-		public StandIn()
+		public Workspace()
 		{
 			Directory.CreateDirectory(Folder);
 			Environment.CurrentDirectory = Folder;
@@ -26,11 +26,11 @@ namespace Tests
 		public string Url(string path) => "http://127.0.0.1:" + Port + path;
 
 		/// <summary>Writes a dsmlv2.config naming the url, and starts the stand-in.</summary>
-		public StandIn Start(string configuredUrl = "/dsml/adssoap.dll")
+		public Workspace StartStandIn(string configuredUrl = "/dsml/adssoap.dll")
 		{
 			if (configuredUrl != null)
 				File.WriteAllText("dsmlv2.config", "<extensionConfiguration><virtualDirectory url=\"" + configuredUrl + "\"/></extensionConfiguration>");
-			string exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), "DsmlServer.exe");
+			string exe = Path.Combine(Path.GetDirectoryName(typeof(Workspace).Assembly.Location), "DsmlServer.exe");
 			server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Port)
 			{
 				WorkingDirectory = Folder,
