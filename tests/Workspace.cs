@@ -25,7 +25,7 @@ namespace Tests
 
 		public string Url(string path) => "http://127.0.0.1:" + Port + path;
 
-		/// <summary>Writes a dsmlv2.config naming the url, and starts the stand-in.</summary>
+		/// <summary>Starts the stand-in, after writing a dsmlv2.config that names configuredUrl unless it is null.</summary>
 		public Workspace StartStandIn(string configuredUrl = "/dsml/adssoap.dll")
 		{
 			if (configuredUrl != null)
@@ -38,7 +38,9 @@ namespace Tests
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
 			});
-			if (server.StandardOutput.ReadLine() == null) throw new Exception(server.StandardError.ReadToEnd());
+			// It prints one line once it accepts requests, or nothing when it could not start.
+			if (server.StandardOutput.ReadLine() == null)
+				throw new Exception(server.StandardError.ReadToEnd());
 			return this;
 		}
 
