@@ -38,12 +38,6 @@ namespace DsmlServer
 			{
 				HttpListenerContext context = listener.GetContext();
 				HttpListenerResponse response = context.Response;
-				if (context.Request.HttpMethod != "POST")
-				{
-					response.StatusCode = 405;
-					response.Close();
-					continue;
-				}
 				string body = new StreamReader(context.Request.InputStream).ReadToEnd();
 				byte[] reply = Encoding.UTF8.GetBytes(Answer(context.Request.Url.AbsolutePath, body).OuterXml);
 				response.ContentType = "text/xml; charset=utf-8";
