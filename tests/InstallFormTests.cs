@@ -114,7 +114,9 @@ namespace Tests
 
 				Type("txtLogicalName", "second");
 				Helpers.Click(form, "cmdModifyConfig");
-				Assert.Equal(new[] { "/dsml/adssoap.dll", "/second/adssoap.dll" },
+				Type("txtLogicalName", ""); // step 1 then sets up the site's root
+				Helpers.Click(form, "cmdModifyConfig");
+				Assert.Equal(new[] { "/dsml/adssoap.dll", "/second/adssoap.dll", "/adssoap.dll" },
 					Load("dsmlv2.config").SelectNodes("//virtualDirectory/@url").Cast<XmlNode>().Select(n => n.Value));
 
 				byte[] before = File.ReadAllBytes("dsmlv2.config");

@@ -543,6 +543,8 @@ namespace DSFWInstall
 				dsFWKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\DSfW\\Parameters");
 
 				appLocation = dsFWKey.GetValue("Location").ToString();
+				dsFWKey.Close();
+				baseKey.Close();
 			}
 			catch(Exception ex)
 			{
@@ -606,7 +608,10 @@ namespace DSFWInstall
 					return;
 				}
 				else
+				{
 					MessageBox.Show(this,comexception.Message,this.Text);
+					return;
+				}
 			}
 			catch(Exception ex)
 			{
@@ -652,8 +657,9 @@ namespace DSFWInstall
 		/// <param name="vName">Logical Name</param>
 		public bool WriteToConfigurationFile(string vName)
 		{
-			// For example, vName "dsml" gives "/dsml/adssoap.dll".
-			string vDirUrl  = "/"+vName+"/adssoap.dll";
+			// For example, vName "dsml" gives "/dsml/adssoap.dll", and an empty vName, the site's
+			// root, gives "/adssoap.dll".
+			string vDirUrl  = (vName.Length > 0 ? "/"+vName : "")+"/adssoap.dll";
 			XmlDocument doc = new XmlDocument();
 			//
 			// Since the user could fill in the DSML server name wrongly by mistake the first time on step 1, ajust is here.
@@ -674,8 +680,14 @@ namespace DSFWInstall
 				reader.WhitespaceHandling = WhitespaceHandling.None;
 				reader.XmlResolver = null;
 
-				doc.Load(reader);
-				reader.Close();
+				try
+				{
+					doc.Load(reader);
+				}
+				finally
+				{
+					reader.Close();
+				}
 
 				//
 				// Check if the URL already exists
@@ -1131,6 +1143,7 @@ namespace DSFWInstall
                 XmlDocument doc          = new XmlDocument();
                 doc.XmlResolver          = null;
                 doc.Load(responseReader);
+                responseReader.Close();
 
                 XmlElement root          = doc.DocumentElement;
                 // Envelope, then Body, then its first child, which is the reply to the empty
