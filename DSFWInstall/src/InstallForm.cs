@@ -659,7 +659,7 @@ namespace DSFWInstall
 		{
 			// For example, vName "dsml" gives "/dsml/adssoap.dll", and an empty vName, the site's
 			// root, gives "/adssoap.dll".
-			string vDirUrl  = (vName.Length > 0 ? "/"+vName : "")+"/adssoap.dll";
+			string vDirUrl  = (vName.Length > 0 ? "/"+vName : "")+"/"+APP_BINARY;
 			XmlDocument doc = new XmlDocument();
 			//
 			// Since the user could fill in the DSML server name wrongly by mistake the first time on step 1, ajust is here.
@@ -829,7 +829,6 @@ namespace DSFWInstall
 			// The new element is returned unattached, and the caller appends it under the root.
 			// Children are written in this order: server, port, connectTimeout, operationTimeout,
 			// maxConnections.
-			XmlElement root = dsmlConfig.DocumentElement;
 			//
 			// Create a new node 
 			//
